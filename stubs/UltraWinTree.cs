@@ -305,9 +305,8 @@ namespace Infragistics.Win.UltraWinTree
                     continue;
                 }
 
-                node.Text = string.Join(" ", columnSet.Columns
-                    .Where(column => column.Visible && !(node.Cells[column.Key].Value is IList))
-                    .Select(column => node.Cells[column.Key].Value));
+                node.Text = string.Join(" ", columnSet.Columns.Where(column => column.Visible)
+                    .Select(column => node.Cells[column.Key].Value).Where(value => !(value is IList)));
                 node.ImageIndex = node.SelectedImageIndex = node.Cells.Select(cell => cell.Appearance.Image).OfType<int>().DefaultIfEmpty(-1).First();
                 foreach (var cell in node.Cells)
                 {
