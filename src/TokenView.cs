@@ -114,9 +114,9 @@ namespace CalroVex.Euphyllia.TokenViews
                 // The IsVisible column is optional; when it is absent, the node stays visible.
                 e.Node.Visible = index < 0 || (bool)e.Node.Cells["IsVisible"].Value;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                throw new NotImplementedException();
+                throw new NotImplementedException(ex.Message, ex);
             }
         }
 
@@ -164,7 +164,8 @@ namespace CalroVex.Euphyllia.TokenViews
             if (args != null && args.Button == MouseButtons.Right)
                 return;
 
-            var control = ultraTree1.UIElement.ElementFromPoint(new Point(args.X, args.Y));
+            // Plain event args carry no point, so the pointer's position is hit-tested instead.
+            var control = ultraTree1.UIElement.ElementFromPoint(args != null ? new Point(args.X, args.Y) : ultraTree1.PointToClient(MousePosition));
             // Only a hit on a node's text or icon counts; empty space and expansion indicators are
             // ignored.
             if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement) &&

@@ -143,7 +143,10 @@ namespace CalroVex.Euphyllia.TokenViews.Tests
 
             Raise(Tree, "OnDoubleClick", Mouse(MouseButtons.Left, Text(node)));
             Raise(Tree, "OnDoubleClick", Mouse(MouseButtons.Left, new Point(node.Bounds.X - 8, Text(node).Y)));
-            Assert.Equal(new[] { "Select 11", "Select 11" }, Requests);
+            // Plain event args carry no point: the pointer's position counts.
+            Cursor.Position = Tree.PointToScreen(Text(node));
+            Raise(Tree, "OnDoubleClick", EventArgs.Empty);
+            Assert.Equal(new[] { "Select 11", "Select 11", "Select 11" }, Requests);
         }
 
         [Fact]
