@@ -83,7 +83,7 @@ namespace CalroVex.Euphyllia.TokenViews
             int i = 0;
             // The value is parsed by name, so its text must match a constant of EnumType. Because
             // GetRawConstantValue is cast to int, the enum's underlying type must be int.
-            int itemIndex = Convert.ToInt32(Enum.Parse(EnumType, e.ToString()) as Enum);
+            int itemIndex = Convert.ToInt32(Enum.Parse(EnumType, e.ToString()));
             foreach (FieldInfo fi in EnumType.GetFields())
             {
                 if (fi.Name != "value__" && (int)fi.GetRawConstantValue() == itemIndex)
@@ -272,7 +272,7 @@ namespace CalroVex.Euphyllia.TokenViews
                 return;
 
             // The hit test uses the last mouse-down point, not the current cursor position.
-            var control = ultraTree1.UIElement.ElementFromPoint(new Point(_lastMouseDownPoint.X, _lastMouseDownPoint.Y));
+            var control = ultraTree1.UIElement.ElementFromPoint(_lastMouseDownPoint);
             if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement))
                 return; // Not a node
 
