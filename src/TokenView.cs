@@ -78,12 +78,12 @@ namespace CalroVex.Euphyllia.TokenViews
             (Source as ISelectable<long>).Select(id);
         }
 
-        protected virtual int GetImageIndex(object e)
+        protected virtual int GetImageIndex(object elementType)
         {
             int i = 0;
             // The value is parsed by name, so its text must match a constant of EnumType. Because
             // GetRawConstantValue is cast to int, the enum's underlying type must be int.
-            int itemIndex = Convert.ToInt32(Enum.Parse(EnumType, e.ToString()));
+            int itemIndex = Convert.ToInt32(Enum.Parse(EnumType, elementType.ToString()));
             foreach (FieldInfo fi in EnumType.GetFields())
             {
                 if (fi.Name != "value__" && (int)fi.GetRawConstantValue() == itemIndex)
@@ -165,11 +165,11 @@ namespace CalroVex.Euphyllia.TokenViews
                 return;
 
             // Plain event args carry no point, so the pointer's position is hit-tested instead.
-            var control = ultraTree1.UIElement.ElementFromPoint(args != null ? new Point(args.X, args.Y) : ultraTree1.PointToClient(MousePosition));
+            var element = ultraTree1.UIElement.ElementFromPoint(args != null ? new Point(args.X, args.Y) : ultraTree1.PointToClient(MousePosition));
             // Only a hit on a node's text or icon counts; empty space and expansion indicators are
             // ignored.
-            if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement) &&
-                !(control is Infragistics.Win.ImageUIElement))
+            if (!(element is Infragistics.Win.EditorWithTextDisplayTextUIElement) &&
+                !(element is Infragistics.Win.ImageUIElement))
             {
                 return; // Not a node
             }
@@ -189,8 +189,8 @@ namespace CalroVex.Euphyllia.TokenViews
             _lastMouseDownPoint = new Point(-1, -1);
             if (e.Button == MouseButtons.Left)
             {
-                var control = ultraTree1.UIElement.ElementFromPoint(new Point(e.X, e.Y));
-                if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement))
+                var element = ultraTree1.UIElement.ElementFromPoint(new Point(e.X, e.Y));
+                if (!(element is Infragistics.Win.EditorWithTextDisplayTextUIElement))
                 {
                     return; // Not a node
                 }
@@ -198,13 +198,13 @@ namespace CalroVex.Euphyllia.TokenViews
             }
             if (e.Button == MouseButtons.Right)
             {
-                var control = ultraTree1.UIElement.ElementFromPoint(new Point(e.X, e.Y));
-                if (control is Infragistics.Win.ImageUIElement)
-                    control = control.Parent.ChildElements[1];
+                var element = ultraTree1.UIElement.ElementFromPoint(new Point(e.X, e.Y));
+                if (element is Infragistics.Win.ImageUIElement)
+                    element = element.Parent.ChildElements[1];
 
-                if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement))
+                if (!(element is Infragistics.Win.EditorWithTextDisplayTextUIElement))
                     return; // Not a node
-                var node = control.GetContext(typeof(UltraTreeNode)) as UltraTreeNode;
+                var node = element.GetContext(typeof(UltraTreeNode)) as UltraTreeNode;
                 // The node is selected and activated so that RemoveResultsFileItem_Click acts on
                 // the right-clicked node. The stored point is also used by the context menu's hit
                 // test.
@@ -272,11 +272,11 @@ namespace CalroVex.Euphyllia.TokenViews
                 return;
 
             // The hit test uses the last mouse-down point, not the current cursor position.
-            var control = ultraTree1.UIElement.ElementFromPoint(_lastMouseDownPoint);
-            if (!(control is Infragistics.Win.EditorWithTextDisplayTextUIElement))
+            var element = ultraTree1.UIElement.ElementFromPoint(_lastMouseDownPoint);
+            if (!(element is Infragistics.Win.EditorWithTextDisplayTextUIElement))
                 return; // Not a node
 
-            if (!(control.GetContext(typeof(UltraTreeNode)) is UltraTreeNode node))
+            if (!(element.GetContext(typeof(UltraTreeNode)) is UltraTreeNode node))
                 return;
 
             var id = FindId(node);
